@@ -40,11 +40,11 @@ namespace CrashReporter.Tests
                 Assert.Equal(data.Count + files.Count, parts.Count);
                 foreach (var field in data)
                 {
-                    Assert.Contains(parts, p => PartName(p, "name") == field.Key && PartName(p, "filename") == null && PartBody(p) == field.Value);
+                    Assert.Contains(parts, p => PartParameter(p, "name") == field.Key && PartParameter(p, "filename") == null && PartBody(p) == field.Value);
                 }
                 foreach (var file in files)
                 {
-                    Assert.Contains(parts, p => PartName(p, "name") == file.Key && PartName(p, "filename") == file.Value && PartBody(p) == File.ReadAllText(file.Value));
+                    Assert.Contains(parts, p => PartParameter(p, "name") == file.Key && PartParameter(p, "filename") == file.Value && PartBody(p) == File.ReadAllText(file.Value));
                 }
             }
         }
@@ -91,7 +91,7 @@ namespace CrashReporter.Tests
             return body;
         }
 
-        private static string PartName(string part, string parameter)
+        private static string PartParameter(string part, string parameter)
         {
             var match = Regex.Match(part, ";\\s*" + parameter + "=\"?([^\";\r\n]+)");
             return match.Success ? match.Groups[1].Value : null;
