@@ -181,15 +181,15 @@ namespace CrashReporter
                 else
                 {
                     base.OnStartup(e);
-                    MainWindow windows = new MainWindow();
-                    var title = windows.Title;
+                    MainWindow window = new MainWindow();
+                    var title = window.Title;
                     // Example: "Crash Reporter - Foo #42".
                     if (Arguments.ContainsKey("project"))
                         title += string.Format(" - {0}", Arguments["project"]);
                     if (Arguments.ContainsKey("build"))
                         title += string.Format(" #{0}", Arguments["build"]);
-                    windows.Title = title;
-                    windows.Show();
+                    window.Title = title;
+                    window.Show();
                 }
             }
             catch(Exception)
@@ -202,26 +202,26 @@ namespace CrashReporter
         {
             // All files share the base "<directory>/<id>". Dump, trace and log are always listed;
             // the GPU dump only when present.
-            string data = m_minidumpDirectory + "/" + m_minidumpId;
+            string basePath = m_minidumpDirectory + "/" + m_minidumpId;
             var files = new Dictionary<string, string>();
-            files.Add("minidump", data + ".dmp");
-            files.Add("trace", data + ".trace");
-            files.Add("log", data + ".log");
-            if (File.Exists(data + ".nv-gpudmp"))
+            files.Add("minidump", basePath + ".dmp");
+            files.Add("trace", basePath + ".trace");
+            files.Add("log", basePath + ".log");
+            if (File.Exists(basePath + ".nv-gpudmp"))
             {
-                files.Add("nv-gpudmp", data + ".nv-gpudmp");
+                files.Add("nv-gpudmp", basePath + ".nv-gpudmp");
             }
 
             // The screenshot is optional: if the .bmp is missing or conversion fails, no image
             // field is sent. The .bmp is deleted only after the JPEG is written.
             try
             {
-                using (var bitmap = new System.Drawing.Bitmap(data + ".bmp"))
+                using (var bitmap = new System.Drawing.Bitmap(basePath + ".bmp"))
                 {
-                    ConvertBitmap(bitmap, data + ".jpg", ImageFormat.Jpeg, 50);
+                    ConvertBitmap(bitmap, basePath + ".jpg", ImageFormat.Jpeg, 50);
                 }
-                files.Add("image", data + ".jpg");
-                File.Delete(data + ".bmp");
+                files.Add("image", basePath + ".jpg");
+                File.Delete(basePath + ".bmp");
             }
             catch(Exception)
             { }
