@@ -254,8 +254,7 @@ namespace CrashReporter
                     content.Add(new StreamContent(fileStream), keyValuePair.Key, keyValuePair.Value);
                 }
 
-                var result = await client.PostAsync(url, content);
-                return result;
+                return await client.PostAsync(url, content);
             }
         }
     }

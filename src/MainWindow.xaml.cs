@@ -48,7 +48,7 @@ namespace CrashReporter
 
         public void WindowLoaded(object sender, RoutedEventArgs e)
         {
-            m_stackTrace.Text = File.ReadAllText((Application.Current as App).TraceFile);
+            m_stackTrace.Text = File.ReadAllText(m_application.TraceFile);
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
